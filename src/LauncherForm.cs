@@ -79,6 +79,7 @@ namespace DORDEBEX.Launcher
         bool _aborted;
 
         readonly string _logPath;
+        readonly object _logLock = new object();
         string _noticeText = "";
         DateTime _noticeFetchedAt = DateTime.MinValue;
         Timer _noticeTimer;
@@ -612,7 +613,7 @@ namespace DORDEBEX.Launcher
                 int restored = 0;
                 foreach (string bak in Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories))
                 {
-                    string rel = bak.Substring(backupDir.Length).TrimStart('\\');
+                    string rel = bak.Substring(backupDir.Length).TrimStart('\\', Path.DirectorySeparatorChar);
                     string cur = Path.Combine(kernel, rel);
                     byte[] b = File.ReadAllBytes(bak);
                     if (!File.Exists(cur) || !BytesEqual(File.ReadAllBytes(cur), b))
@@ -1250,7 +1251,7 @@ namespace DORDEBEX.Launcher
             new Thread(delegate()
             {
                 int n = 0;
-                try { n = CodePageHook.Apply(h, delegate(string s) { }); } catch { }
+                try { n = CodePageHook.Apply(h, delegate(string s) { AppendLog(s); }); } catch { }
                 if (n > 0) Send("toast", Toast("文字轉碼已套用（" + n + "/5）", "ok"));
                 else Send("toast", Toast("文字轉碼未生效，客戶端仍可正常啟動", "warn"));
             }){ IsBackground = true }.Start();
@@ -1689,12 +1690,16 @@ namespace DORDEBEX.Launcher
         void AppendLog(string line)
         {
             string text = "[" + DateTime.Now.ToString("HH:mm:ss") + "] " + line;
-            try
+            // Worker threads log too; the lock keeps their appends from failing on each other.
+            lock (_logLock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
-                File.AppendAllText(_logPath, text + "\r\n", Encoding.UTF8);
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_logPath));
+                    File.AppendAllText(_logPath, text + "\r\n", Encoding.UTF8);
+                }
+                catch { }
             }
-            catch { }
             Send("log", Payload("line", line));
         }
 

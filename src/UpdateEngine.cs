@@ -270,6 +270,7 @@ namespace DORDEBEX.Launcher {
                     // 啟動器本體執行中不能覆寫自己，改跳過
                     if (f.selfUpdate) {
                         Log("跳過啟動器本體（請由官網下載新版）：" + f.path);
+                        result.SelfUpdatePending = PendingSelfUpdate = true;
                         TryDelete(tmpFile);
                         doneBytes += Math.Max(1024, f.size);
                         continue;
@@ -743,7 +744,7 @@ namespace DORDEBEX.Launcher {
             if (Path.IsPathRooted(rel)) throw new IOException("更新清單包含絕對路徑：" + rel);
             string full = Path.GetFullPath(Path.Combine(root, rel));
             string rootFull = Path.GetFullPath(root);
-            if (!rootFull.EndsWith("\\")) rootFull += "\\";
+            if (!rootFull.EndsWith("" + Path.DirectorySeparatorChar)) rootFull += Path.DirectorySeparatorChar;
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) throw new IOException("更新清單路徑越界：" + rel);
             return full;
         }
