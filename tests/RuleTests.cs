@@ -78,6 +78,20 @@ namespace DORDEBEX.Launcher.Tests
         }
 
         [Fact]
+        public void Apply_SkipsTheLauncherItselfAndMarksASelfUpdatePending()
+        {
+            byte[] exe = H.U8("new launcher");
+            File.WriteAllText(At("EvdaLin.exe"), "old");
+            _srv.Files["EvdaLin.exe"] = exe;
+            UpdFile f = Entry("EvdaLin.exe", exe);
+            f.selfUpdate = true;
+            UpdateEngine engine = new UpdateEngine(_root, _srv.Url);
+            UpdateEngine.ApplyResult r = engine.Apply(new UpdManifest { version = "2", delete = new List<string>() }, new List<UpdFile> { f }, null, null);
+            Assert.True(r.SelfUpdatePending && engine.PendingSelfUpdate);
+            Assert.Equal("old", File.ReadAllText(At("EvdaLin.exe")));
+        }
+
+        [Fact]
         public void TryFetchPatchList_SkipsCommentsAndBadLinesAndSortsByVersion()
         {
             _srv.Files["p/list.txt"] = H.U8("\uFEFF[patchlist]\r\n# 5|c.zip|0\r\n5|b.zip|1\r\nx|bad.zip|0\r\n3|dir/a.zip\r\n4|notes.txt|0\r\n7\r\n");
