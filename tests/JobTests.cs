@@ -138,6 +138,8 @@ namespace DORDEBEX.Launcher.Tests
         public void StartGame_LaunchesTheClientWithGateArgsAndReportsItsExit()
         {
             File.WriteAllText(Game("config.ini"), "[net]\r\nGateIP=127.0.0.1\r\ngateport=7100\r\n");
+            Directory.CreateDirectory(Game("Kernel/_big5_backup/GUI"));
+            File.WriteAllText(Game("Kernel/_big5_backup/GUI/UI001.txt"), "big5");
             Open();
             H.Click(_form, "startGame");
             string started = Game("Kernel/pal-started.txt");
@@ -145,6 +147,7 @@ namespace DORDEBEX.Launcher.Tests
             Assert.Equal("遊戲啟動中…", H.Shown(_form, "_overlay"));
             string text = File.ReadAllText(started);
             Assert.Contains("args: --gate 127.0.0.1:7100 --locale zh-Hant", text);
+            Assert.Equal("big5", File.ReadAllText(Game("Kernel/GUI/UI001.txt")));
             Assert.Contains("cwd: " + Path.GetFullPath(Game("Kernel")), text);
             Assert.True(H.Pump(delegate { return Status.StartsWith("遊戲已結束（代碼 0"); }, 15000), Status);
         }
