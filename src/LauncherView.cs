@@ -25,7 +25,7 @@ namespace DORDEBEX.Launcher
         }
 
         readonly Image _logo;
-        bool _readySent;
+        bool _readyPosted, _readyRaised;
 
         // state
         string _clientVersion = "", _launcherVersion = "", _updateVersion = "";
@@ -70,15 +70,15 @@ namespace DORDEBEX.Launcher
         {
             base.OnHandleCreated(e);
             // "ready" goes out once the message loop runs, so the form is already shown off-screen.
-            if (_readySent) return;
-            _readySent = true;
-            BeginInvoke((MethodInvoker)delegate { Raise("ready", null); });
+            if (_readyPosted) return;
+            _readyPosted = true;
+            BeginInvoke((MethodInvoker)delegate { _readyRaised = true; Raise("ready", null); });
         }
 
         protected override void OnVisibleChanged(EventArgs e)
         {
             base.OnVisibleChanged(e);
-            if (Visible && _readySent && IsHandleCreated) Raise("getState", null);
+            if (Visible && _readyRaised) Raise("getState", null);
         }
 
         // ---------- C# → 頁面 ----------
