@@ -378,7 +378,7 @@ namespace DORDEBEX.Launcher
             foreach (Btn b in Buttons()) DrawButton(g, b, bg);
 
             // 狀態列與進度條
-            Color sc = _statusKind == "err" ? UiTheme.Red : _statusKind == "warn" ? UiTheme.Gold : _statusKind == "ok" ? UiTheme.Jade : UiTheme.Fg;
+            Color sc = KindColor(_statusKind);
             UiTheme.TextInk(g, UiTheme.Fit(g, _status, UiTheme.F(14, FontStyle.Regular), 920, 0f), UiTheme.F(14, FontStyle.Regular), sc, new RectangleF(40, 530, 920, 28), StringAlignment.Near, 0f, bg);
             RectangleF bar = new RectangleF(40, 566, 920, 12);
             UiTheme.FillRect(g, bar, 6, BrushOf(UiTheme.A(0.12, UiTheme.Fg)));
@@ -394,7 +394,7 @@ namespace DORDEBEX.Launcher
             // 提示
             if (_toast.Length > 0)
             {
-                Color tc = _toastKind == "err" ? UiTheme.Red : _toastKind == "warn" ? UiTheme.Gold : _toastKind == "ok" ? UiTheme.Jade : UiTheme.Fg;
+                Color tc = KindColor(_toastKind);
                 RectangleF tr = new RectangleF(250, 100, 500, 44);
                 UiTheme.FillRect(g, tr, 10, BrushOf(Color.FromArgb(240, 28, 22, 16)));
                 UiTheme.StrokeRect(g, tr, 10, tc, 1.5f);
@@ -407,6 +407,11 @@ namespace DORDEBEX.Launcher
                 g.FillRectangle(BrushOf(UiTheme.A(0.82, UiTheme.Ink)), 0, 47, UiTheme.DW, UiTheme.DH - 47);
                 UiTheme.TextInk(g, _overlay, UiTheme.F(30, FontStyle.Bold), UiTheme.Gold, new RectangleF(0, 280, UiTheme.DW, 60), StringAlignment.Center, 4f, UiTheme.Ink);
             }
+        }
+
+        static Color KindColor(string kind)
+        {
+            return kind == "err" ? UiTheme.Red : kind == "warn" ? UiTheme.Gold : kind == "ok" ? UiTheme.Jade : UiTheme.Fg;
         }
 
         void DrawButton(Graphics g, Btn b, Color bg)
