@@ -1251,7 +1251,7 @@ namespace DORDEBEX.Launcher
             new Thread(delegate()
             {
                 int n = 0;
-                try { n = CodePageHook.Apply(h, delegate(string s) { AppendLog(s); }); } catch { }
+                try { n = CodePageHook.Apply(h, delegate(string s) { }); } catch { }
                 if (n > 0) Send("toast", Toast("文字轉碼已套用（" + n + "/5）", "ok"));
                 else Send("toast", Toast("文字轉碼未生效，客戶端仍可正常啟動", "warn"));
             }){ IsBackground = true }.Start();
