@@ -988,7 +988,7 @@ namespace DORDEBEX.Launcher
                     path = Path.Combine(_settings.gamePath, "Kernel", "Language", "Interface.xml");
                     if (!File.Exists(path)) return;
                 }
-                int cp = gbkMode ? 936 : 950;
+                int cp = 950; // 還原後的 Interface.xml 為 Big5，GBK 模式亦以 950 寫入
                 switch (cp)
                 {
                     case 936:
@@ -1194,9 +1194,9 @@ namespace DORDEBEX.Launcher
                 if (proc != null)
                 {
                     // _games is shared with the Exited handler and the watcher threads, so it is
-                    // changed only under its lock.
-                    lock (_games) { _games.Add(new GameInst { Proc = proc, Start = DateTime.Now }); count = _games.Count; }
-                    if (elevated) _elevatedGames++;
+                    // changed only under its lock. An elevated client is counted by the exit
+                    // watcher alone, not in _games as well.
+                    lock (_games) { if (elevated) _elevatedGames++; else _games.Add(new GameInst { Proc = proc, Start = DateTime.Now }); count = _games.Count + _elevatedGames; }
                     try { proc.EnableRaisingEvents = true; proc.Exited += new EventHandler(GameProcessExited); } catch { }
                 }
                 AppendLog("啟動客戶端：" + Path.GetFileName(exePath) + (count > 1 ? "（本次為第 " + count + " 個）" : "") + "（參數取自設定檔，不記錄）");
@@ -1377,7 +1377,7 @@ namespace DORDEBEX.Launcher
         /// <summary>
         /// Elevated clients are tracked by process name. Any process with that name keeps the
         /// watcher waiting, including instances not started here. If none appears within the first
-        /// 12 polls (about 24 s), the watcher gives up.
+        /// 12 polls (about 24 s), the watcher gives up and reports this launch's client as exited.
         /// </summary>
         void StartExitWatcher(string procName)
         {
@@ -1403,7 +1403,13 @@ namespace DORDEBEX.Launcher
                         ReportGameExit(-1, 0);
                         return;
                     }
-                    if (i > 10) return;
+                    if (i > 10)
+                    {
+                        // Never seen, or gone before the first poll: this launch's count is dropped.
+                        lock (_games) { if (_elevatedGames > 0) _elevatedGames--; }
+                        ReportGameExit(-1, 0);
+                        return;
+                    }
                 }
             }){ IsBackground = true }.Start();
         }

@@ -135,6 +135,7 @@ namespace DORDEBEX.Launcher
             float scale = (float)Math.Sqrt(m.Elements[0] * m.Elements[0] + m.Elements[1] * m.Elements[1]);
             if (scale <= 0) scale = 1f;
             float tx = m.Elements[4], ty = m.Elements[5];
+            m.Dispose();
             var devFont = DevFont(f, scale);
             var prev = g.TextRenderingHint;
             var st = g.Save();
@@ -227,6 +228,7 @@ namespace DORDEBEX.Launcher
             float inkCenterY = minY + inkH * 0.5f;
             float desiredTop = boxCenterY - inkCenterY;
             float y = (desiredTop - m.Elements[5]) / scale; // 換回邏輯座標，交由 DrawRun
+            m.Dispose();
             DrawRun(g, s, f, c, x, y, spacing);
         }
 

@@ -648,8 +648,9 @@ namespace DORDEBEX.Launcher {
                     if (File.Exists(target)) {
                         string backupFile = Path.Combine(backupRoot, relPath);
                         Directory.CreateDirectory(Path.GetDirectoryName(backupFile));
-                        try { File.SetAttributes(target, FileAttributes.Normal); File.Copy(target, backupFile, true); af.backup = backupFile; }
-                        catch (Exception ex) { Log("[提示] 備份失敗 " + relPath + "：" + ex.Message); }
+                        // 同一次更新中較早的補丁已備份過的檔案保留其原始備份
+                        try { File.SetAttributes(target, FileAttributes.Normal); if (!File.Exists(backupFile)) File.Copy(target, backupFile, true); af.backup = backupFile; }
+                        catch (Exception ex) { Log("[提示] 備份失敗 " + relPath + "：" + ex.Message); throw; }
                         try { File.Delete(target); } catch { }
                     }
                     applied.Add(af);

@@ -125,6 +125,19 @@ namespace DORDEBEX.Launcher.Tests
         }
 
         [Fact]
+        public void ApplyPatches_RollsBackToTheOriginalWhenALaterPatchFails()
+        {
+            File.WriteAllText(At("p.txt"), "original");
+            _srv.Files["2.zip"] = H.Zip("p.txt", H.U8("two"), false);
+            _srv.Files["3.zip"] = H.Zip("p.txt", H.U8("three"), false);
+            _srv.Files["4.zip"] = H.U8("not a zip");
+            List<UpdateEngine.PatchEntry> plan = new List<UpdateEngine.PatchEntry>();
+            for (int v = 2; v <= 4; v++) plan.Add(new UpdateEngine.PatchEntry { version = v, fileName = v + ".zip", url = _srv.Url + v + ".zip" });
+            Assert.Throws<IOException>(() => new UpdateEngine(_root, _srv.Url).ApplyPatches(plan, null, null));
+            Assert.Equal("original", File.ReadAllText(At("p.txt")));
+        }
+
+        [Fact]
         public void ProgressPercent_IsCappedAndZeroWithoutATotal()
         {
             Assert.Equal(50, new ProgressInfo { done = 512, total = 1024 }.percent);
@@ -210,7 +223,8 @@ namespace DORDEBEX.Launcher.Tests
             string xml = Path.Combine(kernel, "Language", "Interface.xml");
             File.WriteAllBytes(xml, big5.GetBytes("<str id = \"960\">舊名</str>\r\n<str id = \"11\">保留</str>\r\n<str id = \"10005\">舊</str>\r\n<str id=\"960\">別式</str>"));
             Settings.title = "新俠客";
-            H.Call(_form, "SyncGameTitle", kernel, false);
+            // GBK mode too: the resources are restored to Big5 just before.
+            H.Call(_form, "SyncGameTitle", kernel, true);
             Assert.Equal("<str id = \"960\">新俠客</str>\r\n<str id = \"11\">保留</str>\r\n<str id = \"10005\">新俠客</str>\r\n<str id=\"960\">別式</str>",
                 big5.GetString(File.ReadAllBytes(xml)));
         }
