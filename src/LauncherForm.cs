@@ -129,7 +129,7 @@ namespace DORDEBEX.Launcher
             _engine = new UpdateEngine(_settings.gamePath, _settings.updateUrl);
             _engine.LogSink = delegate(string s) { AppendLog(s); };
             InitWindow();
-            StartStatusTimer();
+            StartNoticeTimer();
         }
 
         public bool Aborted { get { return _aborted; } }
@@ -807,14 +807,14 @@ namespace DORDEBEX.Launcher
                     }
 
                     _hasUpdate = true;
-                    List<UpdFile> plan2 = _engine.BuildPlan(manifest, false,
+                    List<UpdFile> filePlan = _engine.BuildPlan(manifest, false,
                         delegate(ProgressInfo p) { SendProgress(p); }, _cancel);
                     long bytes = 0;
                     // Negative sizes add nothing to the total.
-                    foreach (UpdFile f in plan2) bytes += Math.Max(0, f.size);
-                    Send("update-plan", Payload("version", manifest.version, "count", plan2.Count, "bytes", bytes));
+                    foreach (UpdFile f in filePlan) bytes += Math.Max(0, f.size);
+                    Send("update-plan", Payload("version", manifest.version, "count", filePlan.Count, "bytes", bytes));
 
-                    if (plan2.Count == 0)
+                    if (filePlan.Count == 0)
                     {
                         // The manifest is newer but no file differs, so only the version is
                         // recorded.
@@ -828,7 +828,7 @@ namespace DORDEBEX.Launcher
                         return;
                     }
 
-                    UpdateEngine.ApplyResult result = _engine.Apply(manifest, plan2,
+                    UpdateEngine.ApplyResult result = _engine.Apply(manifest, filePlan,
                         delegate(ProgressInfo p) { SendProgress(p); }, _cancel);
                     // The state is saved only after Apply returns. If Apply throws, the old
                     // version stays and the next check tries again.
@@ -1185,7 +1185,7 @@ namespace DORDEBEX.Launcher
                     proc = Process.Start(new ProcessStartInfo() { FileName = exePath, WorkingDirectory = workDir, Arguments = appArgs, UseShellExecute = true, Verb = "runas" });
                     elevated = true;
                 }
-                if (proc != null) StartTitleFixer(proc.Id);
+                if (proc != null) StartWindowIconFixer(proc.Id);
                 if (proc != null) StartCover(proc.Id);
                 // Transcoding is applied only to clients started without elevation.
                 if (gbk && proc != null && !elevated)
@@ -1307,7 +1307,7 @@ namespace DORDEBEX.Launcher
         /// For about 13 minutes (160 polls at 120 ms, then 1540 at 500 ms) each new qualifying
         /// window of the client gets the launcher icon, once per handle.
         /// </summary>
-        void StartTitleFixer(int pid)
+        void StartWindowIconFixer(int pid)
         {
             if (pid == 0) return;
             EnsureWindowIcon();
@@ -1654,7 +1654,7 @@ namespace DORDEBEX.Launcher
             return string.Join("\u3000·\u3000", keep.ToArray());
         }
 
-        void StartStatusTimer()
+        void StartNoticeTimer()
         {
             _noticeTimer = new Timer();
             // The notice refreshes every 10 minutes.

@@ -164,9 +164,9 @@ namespace DORDEBEX.Launcher
             if (sz < 1f) sz = 1f;
             else if (Math.Abs(scale - 1f) > 0.02f) sz = (float)Math.Round(sz);
             string key = f.Name + "|" + (int)f.Style + "|" + sz.ToString("0.##");
-            var labelFont = DevFonts.ContainsKey(key) ? DevFonts[key] : null;
-            if (labelFont == null) { labelFont = new Font(f.FontFamily, sz, f.Style, GraphicsUnit.Pixel); DevFonts[key] = labelFont; }
-            return labelFont;
+            var devFont = DevFonts.ContainsKey(key) ? DevFonts[key] : null;
+            if (devFont == null) { devFont = new Font(f.FontFamily, sz, f.Style, GraphicsUnit.Pixel); DevFonts[key] = devFont; }
+            return devFont;
         }
 
         private static readonly Dictionary<string, Font> DevFonts = new Dictionary<string, Font>();

@@ -136,9 +136,9 @@ namespace DORDEBEX.Launcher {
         private static byte[] UnwrapBom(byte[] data) {
             if (data == null) return new byte[0];
             if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF) {
-                byte[] data2 = new byte[data.Length - 3];
-                Array.Copy(data, 3, data2, 0, data2.Length);
-                return data2;
+                byte[] stripped = new byte[data.Length - 3];
+                Array.Copy(data, 3, stripped, 0, stripped.Length);
+                return stripped;
             }
             return data;
         }
@@ -178,10 +178,10 @@ namespace DORDEBEX.Launcher {
         private static byte[] DownloadSmall(string url, out string error) {
             byte[] bytes = DownloadBytes(url, 15000, out error);
             if (bytes != null) return bytes;
-            string err2;
-            bytes = DownloadBytes(url + (url.IndexOf('?') >= 0 ? "&" : "?") + "t=" + DateTime.Now.Ticks, 12000, out err2);
+            string retryError;
+            bytes = DownloadBytes(url + (url.IndexOf('?') >= 0 ? "&" : "?") + "t=" + DateTime.Now.Ticks, 12000, out retryError);
             if (bytes != null) { error = ""; return bytes; }
-            error += " / 帶參數重試：" + err2;
+            error += " / 帶參數重試：" + retryError;
             return null;
         }
 
