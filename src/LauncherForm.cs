@@ -172,7 +172,6 @@ namespace DORDEBEX.Launcher
             Location = new Point(-4000, -4000);
             Load += delegate { ApplyDpiLayout(); ApplyDwmChrome(); };
             FormClosing += new FormClosingEventHandler(OnFormClosing);
-            DoubleClick += delegate { };
             Resize += delegate { OnWindowStateChanged(); };
             VisibleChanged += delegate { OnWindowStateChanged(); };
 
@@ -214,7 +213,7 @@ namespace DORDEBEX.Launcher
         {
             uint dpi = 0;
             try { dpi = GetDpiForWindow(Handle); } catch { }
-            if (dpi == 0) { try { using (Graphics g = CreateGraphics()) { dpi = (uint)Math.Round((double)g.DpiX); } } catch { } }
+            if (dpi == 0) { try { using (Graphics g = CreateGraphics()) { dpi = (uint)Math.Round(g.DpiX); } } catch { } }
             if (dpi == 0) dpi = 96;
             float scale = dpi / 96f;
             int w = (int)Math.Round(1000f * scale), h = (int)Math.Round(640f * scale);
@@ -531,9 +530,9 @@ namespace DORDEBEX.Launcher
         /// <summary>
         /// Interface.xml plus the *.txt files directly in GUI; subfolders are not searched.
         /// </summary>
-        System.Collections.Generic.List<string> TranscodeTargets(string kernel)
+        List<string> TranscodeTargets(string kernel)
         {
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             string iface = Path.Combine(kernel, "Language", "Interface.xml");
             if (File.Exists(iface)) list.Add(iface);
             string guiDir = Path.Combine(kernel, "GUI");
@@ -753,7 +752,7 @@ namespace DORDEBEX.Launcher
                 try
                 {
                     List<UpdateEngine.PatchEntry> chain;
-                    string chainWhy = "";
+                    string chainWhy;
                     // Patch-chain mode is tried first. Only when the list cannot be fetched does
                     // this fall back to manifest mode, logging chainWhy.
                     if (_engine.TryFetchPatchList(out chain, out chainWhy))
@@ -879,11 +878,11 @@ namespace DORDEBEX.Launcher
             _updating = true;
             _cancel = new CancelFlag();
             Send("update-begin", Payload("manual", true, "repair", true, "autoApply", true));
-            new System.Threading.Thread(delegate()
+            new Thread(delegate()
             {
                 try
                 {
-                    System.Collections.Generic.List<UpdateEngine.PatchEntry> chain;
+                    List<UpdateEngine.PatchEntry> chain;
                     string why;
                     if (_engine.TryFetchPatchList(out chain, out why))
                     {
@@ -1000,7 +999,7 @@ namespace DORDEBEX.Launcher
                         // Matches only the exact spacing `<str id = "`; entries written any other
                         // way are not seen.
                         byte[] key = Encoding.ASCII.GetBytes("<str id = \"");
-                        var spans = new System.Collections.Generic.List<int[]>();
+                        var spans = new List<int[]>();
                         int pos = 0;
                         while (true)
                         {
@@ -1008,14 +1007,14 @@ namespace DORDEBEX.Launcher
                             if (k < 0) break;
                             int idStart = k + key.Length;
                             int q = idStart;
-                            while (q < bytes.Length && bytes[q] != (byte)34) q++;
+                            while (q < bytes.Length && bytes[q] != '"') q++;
                             if (q >= bytes.Length) break;
                             string sid = Encoding.ASCII.GetString(bytes, idStart, q - idStart).Trim();
                             // 僅處理 <str id="XX">文字< 形式的條目
-                            if (q + 1 < bytes.Length && bytes[q + 1] == (byte)62)
+                            if (q + 1 < bytes.Length && bytes[q + 1] == '>')
                             {
                                 int ts = q + 2, ti = ts;
-                                while (ti < bytes.Length && bytes[ti] != (byte)60) ti++;
+                                while (ti < bytes.Length && bytes[ti] != '<') ti++;
                                 if (sid == "960" || sid == "10005")
                                 {
                                     // Empty texts are not replaced.
@@ -1030,7 +1029,7 @@ namespace DORDEBEX.Launcher
                         }
                         if (spans.Count == 0) return;
                         bool changed = false;
-                        var outBuf = new System.Collections.Generic.List<byte>(bytes.Length + 8);
+                        var outBuf = new List<byte>(bytes.Length + 8);
                         int copyFrom = 0;
                         for (int s = 0; s < spans.Count; s++)
                         {
@@ -1089,10 +1088,10 @@ namespace DORDEBEX.Launcher
                         if (kIdx < 0) return;
                         int valStart = kIdx + key.Length;
                         int valEnd = valStart;
-                        while (valEnd < bytes.Length && bytes[valEnd] != (byte)13 && bytes[valEnd] != (byte)10) valEnd++;
+                        while (valEnd < bytes.Length && bytes[valEnd] != '\r' && bytes[valEnd] != '\n') valEnd++;
                         byte[] curBytes = Slice(bytes, valStart, valEnd - valStart);
                         if (BytesEqual(curBytes, newBytes)) return;
-                        var outBuf = new System.Collections.Generic.List<byte>(bytes.Length + newBytes.Length);
+                        var outBuf = new List<byte>(bytes.Length + newBytes.Length);
                         outBuf.AddRange(Slice(bytes, 0, valStart));
                         outBuf.AddRange(newBytes);
                         outBuf.AddRange(Slice(bytes, valEnd, bytes.Length - valEnd));
@@ -1107,7 +1106,7 @@ namespace DORDEBEX.Launcher
         static byte[] Slice(byte[] src, int start, int count)
         {
             byte[] r = new byte[count];
-            System.Array.Copy(src, start, r, 0, count);
+            Array.Copy(src, start, r, 0, count);
             return r;
         }
 
@@ -1162,9 +1161,7 @@ namespace DORDEBEX.Launcher
             bool elevated = false;
             try
             {
-                bool gbk = TranscodeEnabled();
-                ProcessStartInfo psi = null;
-                psi = new ProcessStartInfo();
+                ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = exePath;
                 psi.WorkingDirectory = workDir;
                 psi.Arguments = appArgs;
@@ -1188,7 +1185,7 @@ namespace DORDEBEX.Launcher
                 if (proc != null) StartWindowIconFixer(proc.Id);
                 if (proc != null) StartCover(proc.Id);
                 // Transcoding is applied only to clients started without elevation.
-                if (gbk && proc != null && !elevated)
+                if (gbkMode && proc != null && !elevated)
                     ApplyTranscode(proc);
                 int count = 0;
                 if (proc != null)

@@ -97,13 +97,12 @@ namespace DORDEBEX.Launcher
         {
             if (rx <= 0 || ry <= 0 || edgeAt <= 0) return;
             float ex = rx * edgeAt, ey = ry * edgeAt;
-            var pts = new PointF(cx, cy);
             using (var path = new GraphicsPath())
             {
                 path.AddEllipse(cx - ex, cy - ey, ex * 2, ey * 2);
                 using (var pg = new PathGradientBrush(path))
                 {
-                    pg.CenterPoint = pts;
+                    pg.CenterPoint = new PointF(cx, cy);
                     pg.CenterColor = inner;
                     pg.SurroundColors = new[] { outer };
                     pg.FocusScales = new PointF(0, 0);
@@ -114,8 +113,7 @@ namespace DORDEBEX.Launcher
 
         static float CharW(Graphics g, char ch, Font f)
         {
-            string t = ch.ToString();
-            return g.MeasureString(t, f, new PointF(0, 0), StringFormat.GenericTypographic).Width;
+            return g.MeasureString(ch.ToString(), f, new PointF(0, 0), StringFormat.GenericTypographic).Width;
         }
         public static SizeF Measure(Graphics g, string s, Font f)
         {
@@ -274,7 +272,7 @@ namespace DORDEBEX.Launcher
                 if (invert)
                 {
                     var ia = new ImageAttributes();
-                    ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix(new[] {
+                    ia.SetColorMatrix(new ColorMatrix(new[] {
                 new[]{-1f,0,0,0,0}, new[]{0,-1f,0,0,0}, new[]{0,0,-1f,0,0},
                 new[]{0,0,0,1f,0}, new[]{1f,1f,1f,0,1f} }));
                     gg.DrawImage(src, new Rectangle(0, 0, w, h), 0, 0, src.Width, src.Height,
@@ -374,7 +372,7 @@ namespace DORDEBEX.Launcher
         {
             if (img == null || alpha <= 0) return;
             var ia = new ImageAttributes();
-            var mtx = new System.Drawing.Imaging.ColorMatrix(new[] {
+            var mtx = new ColorMatrix(new[] {
                 new[]{1f,0,0,0,0}, new[]{0,1f,0,0,0}, new[]{0,0,1f,0,0},
                 new[]{0,0,0,(float)alpha,0}, new[]{0,0,0,0,1f} });
             ia.SetColorMatrix(mtx);

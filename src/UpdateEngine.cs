@@ -193,10 +193,8 @@ namespace DORDEBEX.Launcher {
             long totalBytes = 0;
             foreach (var f in m.files) totalBytes += Math.Max(0, f.size);
             long checkedBytes = 0;
-            int idx = 0;
             foreach (var f in m.files) {
                 if (cancel != null) cancel.ThrowIfCancelled();
-                idx++;
                 if (progress != null) progress(new ProgressInfo { phase = "check", file = f.path, done = checkedBytes, total = totalBytes });
 
                 bool need = false;
@@ -431,8 +429,8 @@ namespace DORDEBEX.Launcher {
             reason = "";
             if (string.IsNullOrEmpty(_updateUrl)) { reason = "尚未設定更新伺服器位址"; return false; }
 
-            byte[] data = null; string err;
-            data = DownloadSmall(_updateUrl.TrimEnd('/'), out err);
+            string err;
+            byte[] data = DownloadSmall(_updateUrl.TrimEnd('/'), out err);
             if (data == null) { reason = "讀取補丁清單失敗：" + err; Log("[提示] " + reason); return false; }
 
             string body = Encoding.UTF8.GetString(UnwrapBom(data)); // UTF-8 and UTF-8 BOM
