@@ -216,7 +216,7 @@ namespace DORDEBEX.Launcher
             if (dpi == 0) { try { using (Graphics g = CreateGraphics()) { dpi = (uint)Math.Round(g.DpiX); } } catch { } }
             if (dpi == 0) dpi = 96;
             float scale = dpi / 96f;
-            int w = (int)Math.Round(1000f * scale), h = (int)Math.Round(640f * scale);
+            int w = (int)Math.Round(UiTheme.DW * scale), h = (int)Math.Round(UiTheme.DH * scale);
             if (ClientSize.Width != w || ClientSize.Height != h) ClientSize = new Size(w, h);
             if (_view != null) _view.Bounds = ClientRectangle;
             // Before the first placement, the window stays off-screen.
