@@ -305,7 +305,7 @@ namespace DORDEBEX.Launcher
             Close();
         }
 
-        // ---------- JS → C# ----------
+        // ---------- 頁面 → C# ----------
 
         void OnUiMessage(string type, Dictionary<string, object> msg)
         {
@@ -353,7 +353,7 @@ namespace DORDEBEX.Launcher
             SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
         }
 
-        // ---------- C# → JS ----------
+        // ---------- C# → 頁面 ----------
 
         void Send(string type, Dictionary<string, object> payload)
         {

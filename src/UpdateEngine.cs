@@ -411,7 +411,7 @@ namespace DORDEBEX.Launcher {
             });
         }
 
-        // ========== [PATCH INC] 增量補丁：讀取 [patchlist] / 下載 patch/*.zip / 套用 zip ==========
+        // ---------- 增量補丁：讀取 [patchlist] / 下載 patch/*.zip / 套用 zip ----------
         // 設計為與整包更新共用 .update\backup\{時間戳} 備份根目錄，回滾邏輯一致。
 
         // 條目：version 為整數版本號
